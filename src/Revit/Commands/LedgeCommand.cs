@@ -112,10 +112,10 @@ namespace WelveVia.Revit.Commands
                     t.Start();
                     try
                     {
-                        foreach (FamilyInstance janela in janelas)
+                        foreach (FamilyInstance janelaDaFase in janelas)
                         {
                             string errInterno;
-                            string resultado = ProcessarJanela(janela, tipoPiso, pisosExistentes, alturaPeitoril, out errInterno);
+                            string resultado = ProcessarJanela(janelaDaFase, tipoPiso, pisosExistentes, alturaPeitoril, out errInterno);
 
                             if (resultado == "criado")
                             {

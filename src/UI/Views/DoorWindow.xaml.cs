@@ -39,6 +39,14 @@ public partial class DoorWindow : Window
     }
 
     /// <summary>
+    /// Botão OK: encerra o diálogo com resultado verdadeiro
+    /// </summary>
+    private void OnOk(object sender, RoutedEventArgs e)
+    {
+        DialogResult = true;
+    }
+
+    /// <summary>
     /// Evento Closed da janela
     /// </summary>
     private void Window_Closed(object sender, EventArgs e)
