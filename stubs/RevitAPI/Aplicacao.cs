@@ -18,7 +18,6 @@ namespace Autodesk.Revit.ApplicationServices
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The fileName to be opened is empty.");
             if (!Document.Disco.TryGetValue(Path.GetFullPath(fileName), out Document documento))
                 throw new Autodesk.Revit.Exceptions.FileNotFoundException("The fileName to be opened doesn't exist.");
-            documento.Application = this;
             return documento;
         }
     }
@@ -74,8 +73,7 @@ namespace Autodesk.Revit.Attributes
     [AttributeUsage(AttributeTargets.Class)]
     public class TransactionAttribute : Attribute
     {
-        public TransactionAttribute(TransactionMode mode) { Mode = mode; }
-        public TransactionMode Mode { get; }
+        public TransactionAttribute(TransactionMode mode) { }
     }
 
     public enum RegenerationOption { Manual = 1 }
@@ -83,8 +81,7 @@ namespace Autodesk.Revit.Attributes
     [AttributeUsage(AttributeTargets.Class)]
     public class RegenerationAttribute : Attribute
     {
-        public RegenerationAttribute(RegenerationOption option) { Option = option; }
-        public RegenerationOption Option { get; }
+        public RegenerationAttribute(RegenerationOption option) { }
     }
 }
 

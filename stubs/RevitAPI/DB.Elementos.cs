@@ -1,6 +1,8 @@
 // Substituto da API do Revit (RevitAPI.dll): elementos de Autodesk.Revit.DB, .DB.Architecture e .DB.Structure.
-// Só no substituto: cada elemento tem construtor público (Document) que o põe na lista do documento com um ElementId novo,
-// e têm escrita Name, Category, LevelId, Location e as propriedades que o Revit calcula (Width, Elevation, Area, ...).
+// Só no substituto: os elementos que os testes montam (famílias, tipos, instâncias, pisos, vistas) têm construtor público
+// (Document) que os põe na lista do documento com um ElementId novo, e têm escrita Name, Category, LevelId e Location.
+// Os demais (paredes, níveis, fases, ambientes, vínculos) não têm construtor público, e o que o Revit calcula
+// (Width, Elevation, Area, ...) é só leitura, como no Revit.
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -25,7 +27,7 @@ namespace Autodesk.Revit.DB
         public string Name { get; set; }
         public Category Category { get; set; }
         public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
-        public ElementId CreatedPhaseId { get; set; } = ElementId.InvalidElementId;
+        public ElementId CreatedPhaseId { get; } = ElementId.InvalidElementId;
         public Location Location { get; set; }
 
         // Válido enquanto está na lista do documento (Delete e RollBack o tiram).
@@ -38,19 +40,19 @@ namespace Autodesk.Revit.DB
         public void set_BoundingBox(View view, BoundingBoxXYZ boundingBox) => _caixa = boundingBox;
 
         public Parameter get_Parameter(BuiltInParameter parameterId) => _parametros.FirstOrDefault(p => p.Id == parameterId);
-        public Parameter LookupParameter(string name) => _parametros.FirstOrDefault(p => p.Nome == name);
+        // Os parâmetros do substituto não têm nome: nenhum é achado pelo nome.
+        public Parameter LookupParameter(string name) => null;
 
-        // Só no substituto: dá ao elemento um parâmetro (troca o de mesmo id ou nome) e o devolve.
+        // Só no substituto: dá ao elemento um parâmetro (troca o de mesmo id) e o devolve.
         // value: double (comprimentos em pés), int, string, ElementId, ou null (sem valor).
-        public Parameter AddParameter(BuiltInParameter parameterId, object value) => Guardar(new Parameter(parameterId, null, value));
-        public Parameter AddParameter(string name, object value) => Guardar(new Parameter(null, name, value));
+        public Parameter AddParameter(BuiltInParameter parameterId, object value) => Guardar(new Parameter(parameterId, value));
 
         public GeometryElement get_Geometry(Options options) => null;
         public GeometryObject GetGeometryObjectFromReference(Reference reference) => null;
 
         private Parameter Guardar(Parameter parametro)
         {
-            _parametros.RemoveAll(p => p.Id == parametro.Id && p.Nome == parametro.Nome);
+            _parametros.RemoveAll(p => p.Id == parametro.Id);
             _parametros.Add(parametro);
             return parametro;
         }
@@ -69,44 +71,30 @@ namespace Autodesk.Revit.DB
 
     public class ElementType : Element
     {
-        private string _nomeDaFamilia;
-
         public ElementType(Document document) : base(document) { }
         internal ElementType(Document document, BuiltInCategory categoria) : base(document, categoria) { }
-
-        // FamilySymbol: o nome da Family, se não for dado.
-        public string FamilyName
-        {
-            get => _nomeDaFamilia ?? (this as FamilySymbol)?.Family?.Name;
-            set => _nomeDaFamilia = value;
-        }
     }
 
-    // Construtor público só no substituto.
+    // O substituto não monta camadas: nenhum tipo tem estrutura.
     public class CompoundStructure
     {
-        private readonly double _largura;
-        public CompoundStructure(double width) { _largura = width; }
-        public double GetWidth() => _largura;
+        internal CompoundStructure() { }
+        public double GetWidth() => 0;
     }
 
     public class HostObjAttributes : ElementType
     {
-        private CompoundStructure _estrutura;
-
-        public HostObjAttributes(Document document) : base(document) { }
         internal HostObjAttributes(Document document, BuiltInCategory categoria) : base(document, categoria) { }
 
-        public CompoundStructure GetCompoundStructure() => _estrutura;
-        public void SetCompoundStructure(CompoundStructure structure) => _estrutura = structure;
+        public CompoundStructure GetCompoundStructure() => null;
     }
 
-    public enum WallKind { Unknown = -1, Basic = 0, Curtain = 1, Stacked = 2 }
+    public enum WallKind { Basic = 0 }
 
     public class WallType : HostObjAttributes
     {
-        public WallType(Document document) : base(document, BuiltInCategory.OST_Walls) { }
-        public WallKind Kind { get; set; } = WallKind.Basic;
+        internal WallType(Document document) : base(document, BuiltInCategory.OST_Walls) { }
+        public WallKind Kind { get; } = WallKind.Basic;
     }
 
     public class FloorType : HostObjAttributes
@@ -114,16 +102,13 @@ namespace Autodesk.Revit.DB
         public FloorType(Document document) : base(document, BuiltInCategory.OST_Floors) { }
     }
 
-    public enum FamilyPlacementType
-    {
-        OneLevelBased, OneLevelBasedHosted, TwoLevelsBased, ViewBased, WorkPlaneBased,
-        CurveBased, CurveBasedDetail, CurveDrivenStructural, Adaptive, Invalid,
-    }
+    // Sem valor dado (0), a família não é nem hospedada nem baseada em face.
+    public enum FamilyPlacementType { OneLevelBasedHosted = 1, WorkPlaneBased = 4 }
 
     public class Family : Element
     {
         public Family(Document document) : base(document) { }
-        public FamilyPlacementType FamilyPlacementType { get; set; }
+        public FamilyPlacementType FamilyPlacementType { get; }
     }
 
     public class FamilySymbol : ElementType
@@ -138,11 +123,9 @@ namespace Autodesk.Revit.DB
 
     public class Instance : Element
     {
-        internal Transform TransformacaoTotal;
-
         public Instance(Document document) : base(document) { }
 
-        public Transform GetTotalTransform() => TransformacaoTotal ?? Transform.Identity;
+        public Transform GetTotalTransform() => Transform.Identity;
     }
 
     // O tipo (Symbol) é o elemento do documento com o id de GetTypeId().
@@ -159,8 +142,8 @@ namespace Autodesk.Revit.DB
         public Element Host { get; set; }
         public XYZ FacingOrientation { get; set; } = XYZ.BasisY;
         public XYZ HandOrientation { get; set; } = XYZ.BasisX;
-        public bool CanFlipFacing { get; set; } = true;
-        public bool CanFlipHand { get; set; } = true;
+        public bool CanFlipFacing { get; } = true;
+        public bool CanFlipHand { get; } = true;
 
         public bool flipFacing()
         {
@@ -179,48 +162,33 @@ namespace Autodesk.Revit.DB
 
     public class RevitLinkInstance : Instance
     {
-        private readonly Document _documentoVinculado;
+        internal RevitLinkInstance(Document document) : base(document) { }
 
-        // Só no substituto: o documento vinculado e a transformação do vínculo.
-        public RevitLinkInstance(Document document, Document linkDocument = null, Transform totalTransform = null) : base(document)
-        {
-            _documentoVinculado = linkDocument;
-            TransformacaoTotal = totalTransform;
-        }
-
-        public Document GetLinkDocument() => _documentoVinculado;
+        public Document GetLinkDocument() => null;
     }
 
     public class HostObject : Element
     {
-        public HostObject(Document document) : base(document) { }
         internal HostObject(Document document, BuiltInCategory categoria) : base(document, categoria) { }
     }
 
     public class Wall : HostObject
     {
-        private XYZ _orientacao;
+        internal Wall(Document document) : base(document, BuiltInCategory.OST_Walls) { }
 
-        public Wall(Document document) : base(document, BuiltInCategory.OST_Walls) { }
+        public WallType WallType => Document?.GetElement(TipoId) as WallType;
 
-        public WallType WallType
-        {
-            get => Document?.GetElement(TipoId) as WallType;
-            set => TipoId = value?.Id ?? ElementId.InvalidElementId;
-        }
+        public double Width { get; }
 
-        public double Width { get; set; }
-
-        // Se não for dada: a perpendicular horizontal à esquerda do eixo (lado externo de parede desenhada no sentido horário).
+        // A perpendicular horizontal à esquerda do eixo (lado externo de parede desenhada no sentido horário).
         public XYZ Orientation
         {
             get
             {
-                if (_orientacao != null || !(Location is LocationCurve lc) || lc.Curve == null) return _orientacao;
+                if (!(Location is LocationCurve lc) || lc.Curve == null) return null;
                 XYZ tangente = lc.Curve.ComputeDerivatives(0.5, true).BasisX;
                 return new XYZ(-tangente.Y, tangente.X, 0).Normalize();
             }
-            set => _orientacao = value;
         }
     }
 
@@ -229,12 +197,6 @@ namespace Autodesk.Revit.DB
         private SlabShapeEditor _editor;
 
         public Floor(Document document) : base(document, BuiltInCategory.OST_Floors) { }
-
-        public FloorType FloorType
-        {
-            get => Document?.GetElement(TipoId) as FloorType;
-            set => TipoId = value?.Id ?? ElementId.InvalidElementId;
-        }
 
         // Além do tipo e do nível, o piso criado ganha os parâmetros que o Revit lhe dá:
         // FLOOR_HEIGHTABOVELEVEL_PARAM (0) e HOST_AREA_COMPUTED (área do contorno, só leitura), e a caixa do contorno.
@@ -298,13 +260,13 @@ namespace Autodesk.Revit.DB
 
     public class Level : Element
     {
-        public Level(Document document) : base(document, BuiltInCategory.OST_Levels) { }
-        public double Elevation { get; set; }
+        internal Level(Document document) : base(document, BuiltInCategory.OST_Levels) { }
+        public double Elevation { get; }
     }
 
     public class Phase : Element
     {
-        public Phase(Document document) : base(document) { }
+        internal Phase(Document document) : base(document) { }
     }
 
     public class PhaseArray : IEnumerable
@@ -317,7 +279,7 @@ namespace Autodesk.Revit.DB
     public class View : Element
     {
         public View(Document document) : base(document) { }
-        public Level GenLevel { get; set; }
+        public Level GenLevel { get; }
     }
 
     public class View3D : View
@@ -328,59 +290,47 @@ namespace Autodesk.Revit.DB
             new View3D(document) { TipoId = viewFamilyTypeId };
     }
 
-    public enum PlanViewPlane { TopClipPlane, CutPlane, BottomClipPlane, UnderlayBottom, ViewDepthPlane }
+    public enum PlanViewPlane { CutPlane = 1 }
 
-    // Sem nível dado, GetLevelId dá InvalidElementId; sem deslocamento dado, 0.
+    // Sem nível nem deslocamento: GetLevelId dá InvalidElementId e GetOffset, 0.
     public class PlanViewRange
     {
-        private readonly Dictionary<PlanViewPlane, ElementId> _niveis = new Dictionary<PlanViewPlane, ElementId>();
-        private readonly Dictionary<PlanViewPlane, double> _deslocamentos = new Dictionary<PlanViewPlane, double>();
-
         internal PlanViewRange() { }
 
-        public ElementId GetLevelId(PlanViewPlane planViewPlane) =>
-            _niveis.TryGetValue(planViewPlane, out ElementId id) ? id : ElementId.InvalidElementId;
-        public double GetOffset(PlanViewPlane planViewPlane) =>
-            _deslocamentos.TryGetValue(planViewPlane, out double d) ? d : 0.0;
-        public void SetLevelId(PlanViewPlane planViewPlane, ElementId levelId) => _niveis[planViewPlane] = levelId;
-        public void SetOffset(PlanViewPlane planViewPlane, double offset) => _deslocamentos[planViewPlane] = offset;
+        public ElementId GetLevelId(PlanViewPlane planViewPlane) => ElementId.InvalidElementId;
+        public double GetOffset(PlanViewPlane planViewPlane) => 0.0;
     }
 
     public class ViewPlan : View
     {
         private readonly PlanViewRange _faixa = new PlanViewRange();
-        public ViewPlan(Document document) : base(document) { }
+        internal ViewPlan(Document document) : base(document) { }
         public PlanViewRange GetViewRange() => _faixa;
     }
 
-    public enum ViewFamily { ThreeDimensional, FloorPlan }
+    public enum ViewFamily { ThreeDimensional }
 
     public class ViewFamilyType : ElementType
     {
-        public ViewFamilyType(Document document) : base(document) { }
-        public ViewFamily ViewFamily { get; set; }
+        internal ViewFamilyType(Document document) : base(document) { }
+        public ViewFamily ViewFamily { get; }
     }
 
     public class SpatialElement : Element
     {
-        public SpatialElement(Document document) : base(document) { }
         internal SpatialElement(Document document, BuiltInCategory categoria) : base(document, categoria) { }
 
         // O nível é o elemento do documento com o id de LevelId.
-        public Level Level
-        {
-            get => Document?.GetElement(LevelId) as Level;
-            set => LevelId = value?.Id ?? ElementId.InvalidElementId;
-        }
+        public Level Level => Document?.GetElement(LevelId) as Level;
 
-        public double Area { get; set; }
+        public double Area { get; }
     }
 
-    // Construtor e escrita públicos só no substituto.
+    // Construtor público só no substituto.
     public class BoundarySegment
     {
-        public ElementId ElementId { get; set; } = ElementId.InvalidElementId;
-        public ElementId LinkElementId { get; set; } = ElementId.InvalidElementId;
+        public ElementId ElementId { get; } = ElementId.InvalidElementId;
+        public ElementId LinkElementId { get; } = ElementId.InvalidElementId;
     }
 }
 
@@ -388,7 +338,7 @@ namespace Autodesk.Revit.DB.Architecture
 {
     public class Room : SpatialElement
     {
-        public Room(Document document) : base(document, BuiltInCategory.OST_Rooms) { }
+        internal Room(Document document) : base(document, BuiltInCategory.OST_Rooms) { }
 
         // Saber se o ponto está no ambiente pede a geometria do Revit: sempre false.
         public bool IsPointInRoom(XYZ point) => false;
@@ -397,5 +347,5 @@ namespace Autodesk.Revit.DB.Architecture
 
 namespace Autodesk.Revit.DB.Structure
 {
-    public enum StructuralType { NonStructural, Beam, Brace, Column, Footing, UnknownFraming }
+    public enum StructuralType { NonStructural }
 }

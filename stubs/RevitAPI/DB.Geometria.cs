@@ -3,7 +3,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 
 namespace Autodesk.Revit.DB
@@ -38,13 +37,7 @@ namespace Autodesk.Revit.DB
 
         public static XYZ operator +(XYZ left, XYZ right) => new XYZ(left.X + right.X, left.Y + right.Y, left.Z + right.Z);
         public static XYZ operator -(XYZ left, XYZ right) => new XYZ(left.X - right.X, left.Y - right.Y, left.Z - right.Z);
-        public static XYZ operator -(XYZ source) => source.Negate();
         public static XYZ operator *(XYZ left, double value) => left.Multiply(value);
-        public static XYZ operator *(double value, XYZ right) => right.Multiply(value);
-        public static XYZ operator /(XYZ left, double value) => left.Multiply(1.0 / value);
-
-        public override string ToString() =>
-            string.Format(CultureInfo.InvariantCulture, "({0:F9}, {1:F9}, {2:F9})", X, Y, Z);
     }
 
     public class Transform
@@ -231,7 +224,7 @@ namespace Autodesk.Revit.DB
 
     public class Reference
     {
-        public Reference(Element element) { ElementId = element.Id; }
+        internal Reference() { }
 
         public ElementId ElementId { get; }
         public ElementId LinkedElementId => ElementId.InvalidElementId;
@@ -283,7 +276,7 @@ namespace Autodesk.Revit.DB
         public XYZ XYZPoint => null;
     }
 
-    public enum FindReferenceTarget { Element, Mesh, Edge, Curve, Face, All }
+    public enum FindReferenceTarget { Face = 4 }
 
     // Os raios pedem o motor geométrico do Revit: FindNearest não acha nada.
     public class ReferenceIntersector

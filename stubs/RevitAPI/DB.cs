@@ -37,12 +37,11 @@ namespace Autodesk.Revit.DB
 
         public Document() { Create = new Autodesk.Revit.Creation.Document(this); }
 
-        public Autodesk.Revit.ApplicationServices.Application Application { get; set; }
         public Autodesk.Revit.Creation.Document Create { get; }
         public string PathName { get; private set; } = "";
 
-        // No Revit só o UIDocument troca a vista ativa; aqui é de escrita para montar o projeto.
-        public View ActiveView { get; set; }
+        // Sem a interface do Revit não há vista aberta: null.
+        public View ActiveView { get; }
 
         public PhaseArray Phases => new PhaseArray(Elementos.OfType<Phase>());
 
@@ -99,7 +98,6 @@ namespace Autodesk.Revit.DB
 
     public enum BuiltInCategory
     {
-        INVALID = -1,
         OST_Walls = -2000011,
         OST_Windows = -2000014,
         OST_Doors = -2000023,
@@ -114,7 +112,6 @@ namespace Autodesk.Revit.DB
     // DoorCommand procura alguns destes pelo nome (Enum.TryParse): os nomes são os do Revit.
     public enum BuiltInParameter
     {
-        INVALID = -1,
         SYMBOL_NAME_PARAM,
         ALL_MODEL_TYPE_NAME,
         FAMILY_WIDTH_PARAM,
@@ -129,31 +126,27 @@ namespace Autodesk.Revit.DB
     }
 
     // Um parâmetro guarda o valor que recebe: double, int, string ou ElementId (null: sem valor).
-    // Para dar um parâmetro a um elemento (só no substituto): elemento.AddParameter(BuiltInParameter.X, valor)
-    // ou elemento.AddParameter("Nome", valor); IsReadOnly tem escrita aqui.
+    // Para dar um parâmetro a um elemento (só no substituto): elemento.AddParameter(BuiltInParameter.X, valor);
+    // IsReadOnly tem escrita aqui.
     public class Parameter
     {
-        internal Parameter(BuiltInParameter? id, string nome, object valor)
+        internal Parameter(BuiltInParameter id, object valor)
         {
-            Id = id; Nome = nome; Valor = valor;
+            Id = id; Valor = valor;
         }
 
-        internal BuiltInParameter? Id { get; }
-        internal string Nome { get; }
+        internal BuiltInParameter Id { get; }
         internal object Valor { get; private set; }
 
         public bool HasValue => Valor != null;
         public bool IsReadOnly { get; set; }
 
         public double AsDouble() => Valor is double d ? d : Valor is int i ? i : 0.0;
-        public int AsInteger() => Valor is int i ? i : 0;
         public string AsString() => Valor as string;
         public ElementId AsElementId() => Valor as ElementId ?? ElementId.InvalidElementId;
 
         public bool Set(double value) => Guardar(value);
         public bool Set(int value) => Guardar(value);
-        public bool Set(string value) => Guardar(value);
-        public bool Set(ElementId value) => Guardar(value);
 
         private bool Guardar(object valor)
         {
@@ -166,7 +159,7 @@ namespace Autodesk.Revit.DB
         internal Parameter Clonar() => (Parameter)MemberwiseClone();
     }
 
-    public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Pending, Error, Proceed }
+    public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed }
 
     // Start registra a transação como a aberta do documento; Commit, RollBack e Dispose a tiram.
     // RollBack devolve ao documento a lista de elementos que ele tinha no Start (valores de parâmetros não voltam).
@@ -178,7 +171,6 @@ namespace Autodesk.Revit.DB
 
         public Transaction(Document document, string name) { _documento = document; }
 
-        public TransactionStatus GetStatus() => _status;
         public bool HasStarted() => _status == TransactionStatus.Started;
 
         public TransactionStatus Start()

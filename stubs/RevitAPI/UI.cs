@@ -36,7 +36,7 @@ namespace Autodesk.Revit.UI
 
         // Escrita só no substituto.
         public UIDocument ActiveUIDocument { get; set; }
-        public IntPtr MainWindowHandle { get; set; }
+        public IntPtr MainWindowHandle { get; }
     }
 
     public class UIDocument
@@ -51,13 +51,13 @@ namespace Autodesk.Revit.UI
         public Autodesk.Revit.UI.Selection.Selection Selection { get; }
     }
 
-    // Construtor público e escrita de MainWindowHandle só no substituto. Como no Revit, um painel só
+    // Construtor público só no substituto; sem a janela do Revit, MainWindowHandle é IntPtr.Zero. Como no Revit, um painel só
     // entra numa aba criada antes com CreateRibbonTab, e nomes de aba (e de painel na aba) não se repetem.
     public class UIControlledApplication
     {
         private readonly Dictionary<string, List<RibbonPanel>> _abas = new Dictionary<string, List<RibbonPanel>>();
 
-        public IntPtr MainWindowHandle { get; set; }
+        public IntPtr MainWindowHandle { get; }
 
         public void CreateRibbonTab(string tabName)
         {
@@ -115,15 +115,7 @@ namespace Autodesk.Revit.UI
 
     public abstract class ButtonData : RibbonItemData
     {
-        private object _imagem, _imagemGrande;
-
         internal ButtonData(string name, string text) : base(name) { Text = text; }
-
-        public ImageSource Image { get => (ImageSource)_imagem; set => _imagem = value; }
-        public ImageSource LargeImage { get => (ImageSource)_imagemGrande; set => _imagemGrande = value; }
-
-        internal object ImagemCrua => _imagem;
-        internal object ImagemGrandeCrua => _imagemGrande;
     }
 
     public class PushButtonData : ButtonData
@@ -161,11 +153,7 @@ namespace Autodesk.Revit.UI
     {
         private object _imagem, _imagemGrande;
 
-        internal RibbonButton(ButtonData dados) : base(dados)
-        {
-            _imagem = dados.ImagemCrua;
-            _imagemGrande = dados.ImagemGrandeCrua;
-        }
+        internal RibbonButton(ButtonData dados) : base(dados) { }
 
         public ImageSource Image { get => (ImageSource)_imagem; set => _imagem = value; }
         public ImageSource LargeImage { get => (ImageSource)_imagemGrande; set => _imagemGrande = value; }
@@ -185,24 +173,15 @@ namespace Autodesk.Revit.UI
 
     public class PulldownButton : RibbonButton
     {
-        private readonly List<PushButton> _botoes = new List<PushButton>();
-
         internal PulldownButton(PulldownButtonData dados) : base(dados) { }
 
-        public PushButton AddPushButton(PushButtonData buttonData)
-        {
-            var botao = new PushButton(buttonData);
-            _botoes.Add(botao);
-            return botao;
-        }
-
-        public IList<PushButton> GetItems() => _botoes.ToList();
+        public PushButton AddPushButton(PushButtonData buttonData) => new PushButton(buttonData);
     }
 }
 
 namespace Autodesk.Revit.UI.Selection
 {
-    public enum ObjectType { Nothing, Element, PointOnElement, Edge, Face, LinkedElement, Subelement }
+    public enum ObjectType { Element = 1, Face = 4 }
 
     public interface ISelectionFilter
     {
