@@ -270,7 +270,7 @@ namespace WelveVia.Revit.Commands
 
         /// <summary>
         /// <c>janela.Host</c> nem sempre é a parede mais adequada para o peitoril. Aqui
-        /// procuramos, entre as paredes retas paralelas ao host, a mais grossa cujo volume de
+        /// procuramos, entre as paredes retas do nível da janela paralelas ao host, a mais grossa cujo volume de
         /// espessura (perpendicular ao eixo, em planta) e intervalo de comprimento (ao longo do
         /// eixo) contenham o centro da janela, com tolerância. Assim paredes paralelas empilhadas
         /// — sanca + parede, duas paredes coladas — escolhem a mais grossa.
@@ -298,6 +298,7 @@ namespace WelveVia.Revit.Commands
                 LocationCurve lc = p.Location as LocationCurve;
                 Line l = lc?.Curve as Line;
                 if (l == null) continue;
+                if (p.LevelId != janela.LevelId) continue;
 
                 XYZ dirP = l.Direction.Normalize();
 

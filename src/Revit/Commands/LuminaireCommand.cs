@@ -339,13 +339,16 @@ namespace WelveVia.Revit.Commands
                 candidatas.AddRange(faces);
             }
 
+            // a face mais baixa acima do ponto, como o raio acharia
             var pontoAproximado = new XYZ(x, y, zAproximado);
+            Alvo maisProximo = null;
             foreach (FaceHospedeira candidata in candidatas)
             {
                 IntersectionResult resultado = candidata.Face.Project(pontoAproximado);
                 if (resultado == null) continue;
+                if (maisProximo != null && resultado.XYZPoint.Z >= maisProximo.Ponto.Z) continue;
 
-                return new Alvo
+                maisProximo = new Alvo
                 {
                     Face = candidata.Face.Reference,
                     Hospedeiro = candidata.Elemento,
@@ -353,7 +356,7 @@ namespace WelveVia.Revit.Commands
                 };
             }
 
-            return null;
+            return maisProximo;
         }
 
         /// <summary>Coleta as faces planas com normal para baixo de um elemento.</summary>

@@ -126,7 +126,7 @@ public class SillCommand : BaseCommand
                                 foreach (SlabShapeVertex v in editor.SlabShapeVertices.Cast<SlabShapeVertex>().ToList())
                                 {
                                     double descida = (v.Position - aPorta).DotProduct(normalAparede) > 0 ? -desnivelTotalPes : 0.0;   // a borda da frente desce
-                                    double baseV = v.Position.Z - nivelPorta.Elevation;                                               // cota relativa ao nível
+                                    double baseV = v.Position.Z - nivelPorta.Elevation - offsetPes;                                   // cota relativa à face da laje, que já tem o offset
                                     editor.ModifySubElement(v, baseV + descida);
                                 }
                             }
@@ -216,7 +216,7 @@ public class SillCommand : BaseCommand
         return linha is not null ? linha.Direction.Normalize() : null;
     }
 
-    // paredes retas paralelas à hospedeira cujo eixo passa pelo ponto da porta (com folga de meia
+    // paredes retas do nível da porta, paralelas à hospedeira, cujo eixo passa pelo ponto da porta (com folga de meia
     // espessura mais uma borda); a principal é a mais espessa delas. Sem nenhuma, fica a hospedeira.
     private List<Wall> ParedesDoVao(FamilyInstance porta, out Wall principal)
     {
@@ -235,6 +235,7 @@ public class SillCommand : BaseCommand
         {
             XYZ e = EixoDaParede(wall);
             if (e is null) continue;
+            if (wall.LevelId != porta.LevelId) continue;
             if (normalPorta is not null && Math.Abs(e.DotProduct(normalPorta)) < 0.9) continue;
 
             Line curva = (Line)((LocationCurve)wall.Location).Curve;

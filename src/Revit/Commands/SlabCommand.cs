@@ -641,7 +641,7 @@ namespace WelveVia.Revit.Commands
         {
             var pontos = contorno.Select(c => c.GetEndPoint(0)).ToList();
             var n = pontos.Count;
-            double soma = 0, somaX = 0, somaY = 0;
+            double soma = 0;
             for (int i = 0; i < n; i++)
             {
                 var x0 = pontos[i].X;
@@ -650,8 +650,6 @@ namespace WelveVia.Revit.Commands
                 var y1 = pontos[(i + 1) % n].Y;
                 var cruz = x0 * y1 - x1 * y0;
                 soma += cruz;
-                somaX += (x0 + x1) * cruz;
-                somaY += (y0 + y1) * cruz;
             }
 
             area = Math.Abs(soma) / 2.0;
@@ -661,7 +659,9 @@ namespace WelveVia.Revit.Commands
                 return;
             }
 
-            centro = new XYZ(somaX / (3.0 * soma), somaY / (3.0 * soma), 0);
+            // centro da caixa envolvente em planta, como o da laje existente com que é comparado
+            var todos = contorno.SelectMany(c => c.Tessellate()).ToList();
+            centro = new XYZ((todos.Min(p => p.X) + todos.Max(p => p.X)) / 2.0, (todos.Min(p => p.Y) + todos.Max(p => p.Y)) / 2.0, 0);
         }
 
         private bool LajeJaExisteNoNivel(Level nivel, double areaNova, XYZ centroNovo)
