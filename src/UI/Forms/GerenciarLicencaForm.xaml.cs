@@ -3,11 +3,11 @@ namespace WelveVia.UI.Forms;
 using System;
 using System.Threading.Tasks;
 
+using System.Windows;
 using System.Windows.Input;
 
 using WelveVia.Infrastructure.Licensing;
 using WelveVia.Infrastructure.Updates;
-using UIae_win = System.Windows.Visibility;
 
 public partial class GerenciarLicencaForm
 {
@@ -42,7 +42,7 @@ public partial class GerenciarLicencaForm
         // teste não troca de máquina; sem e-mail também não há como
         if (token.Teste || string.IsNullOrEmpty(token.Email))
         {
-            UIe_btn_trocar.Visibility = UIae_win.Collapsed;
+            UIe_btn_trocar.Visibility = Visibility.Collapsed;
             return;
         }
 
@@ -107,15 +107,15 @@ public partial class GerenciarLicencaForm
 
         if (erro == null && confirmar)
         {
-            UIe_pnl_codigo.Visibility = UIae_win.Collapsed;
-            UIe_btn_trocar.Visibility = UIae_win.Collapsed;
+            UIe_pnl_codigo.Visibility = Visibility.Collapsed;
+            UIe_btn_trocar.Visibility = Visibility.Collapsed;
             Status("Licença liberada. Agora é só ativar no outro computador.", "#5B8A5B");
             return;
         }
         else if (erro == null)
         {
             _aguardandoCodigo = true;
-            UIe_pnl_codigo.Visibility = UIae_win.Visible;
+            UIe_pnl_codigo.Visibility = Visibility.Visible;
             UIe_txt_codigo.Focus();
             UIe_btn_trocar.Content = "Confirmar código";
             Status("Enviamos um código para o e-mail da licença. Digite-o acima.", "#5B8A5B");

@@ -3,11 +3,10 @@ namespace WelveVia.UI.Forms;
 using System;
 using System.Threading.Tasks;
 
+using System.Windows;
 using System.Windows.Input;
 
 using WelveVia.Infrastructure.Licensing;
-
-using UIae_win = System.Windows.Visibility;
 
 public partial class LicencaForm
 {
@@ -73,7 +72,7 @@ public partial class LicencaForm
         else if (erro == null)
         {
             _aguardandoCodigo = true;
-            UIe_pnl_codigo.Visibility = UIae_win.Visible;
+            UIe_pnl_codigo.Visibility = Visibility.Visible;
             UIe_txt_codigo.Text = "";
             UIe_txt_codigo.Focus();
             UIe_btn_teste.Content = "Confirmar código";
