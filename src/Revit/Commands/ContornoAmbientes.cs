@@ -23,7 +23,7 @@ namespace WelveVia.Revit.Commands
     {
         // Tolerância em pés (~1 cm) para considerar que duas curvas são
         // contíguas.
-        private const double TolerenciaPontoPes = 0.033;
+        private const double ToleranciaPontoPes = 0.033;
 
         // Une segmentos consecutivos da MESMA parede num segmento só.
         // O resultado vai do início do primeiro trecho ao fim do último.
@@ -68,7 +68,7 @@ namespace WelveVia.Revit.Commands
             if (va == null || vb == null) return false;
 
             // Contíguos: o fim de um é o início do outro.
-            if (va.GetEndPoint(1).DistanceTo(vb.GetEndPoint(0)) > TolerenciaPontoPes)
+            if (va.GetEndPoint(1).DistanceTo(vb.GetEndPoint(0)) > ToleranciaPontoPes)
                 return false;
 
             // Mesma direção: paralelos e no mesmo sentido.

@@ -19,12 +19,12 @@ namespace WelveVia.Revit.Commands
     {
         private const string Titulo = "Laje";
 
-        private static readonly double TolerenciaPes = UnitUtils.ConvertToInternalUnits(1.0, UnitTypeId.Centimeters);
+        private static readonly double ToleranciaPes = UnitUtils.ConvertToInternalUnits(1.0, UnitTypeId.Centimeters);
 
-        private const double TolerenciaAreaDuplicata = 0.02;
-        private static readonly double TolerenciaCentroDuplicataPes = UnitUtils.ConvertToInternalUnits(30.0, UnitTypeId.Centimeters);
+        private const double ToleranciaAreaDuplicata = 0.02;
+        private static readonly double ToleranciaCentroDuplicataPes = UnitUtils.ConvertToInternalUnits(30.0, UnitTypeId.Centimeters);
 
-        private static readonly double TolerenciaAnelPes = UnitUtils.ConvertToInternalUnits(120.0, UnitTypeId.Centimeters);
+        private static readonly double ToleranciaAnelPes = UnitUtils.ConvertToInternalUnits(120.0, UnitTypeId.Centimeters);
 
         private double _folgaDoAnelPes;
 
@@ -71,25 +71,25 @@ namespace WelveVia.Revit.Commands
                 }
 
                 // === Janela de parâmetros ===
-                var lajeAdmitido = new LajeForm(
+                var form = new LajeForm(
                     niveis.Keys.OrderBy(n => n, StringComparer.Ordinal),
                     catalogo.Nomes());
-                new WindowInteropHelper(lajeAdmitido).Owner = UiApp.MainWindowHandle;
-                lajeAdmitido.ShowDialog();
-                if (!lajeAdmitido.Confirmado)
+                new WindowInteropHelper(form).Owner = UiApp.MainWindowHandle;
+                form.ShowDialog();
+                if (!form.Confirmado)
                     return Result.Succeeded;
 
-                var niveisAlvo = lajeAdmitido.NiveisSelecionados.Select(n => niveis[n]).ToList();
+                var niveisAlvo = form.NiveisSelecionados.Select(n => niveis[n]).ToList();
 
                 // === Resolve o tipo de laje ===
-                var lajeTipo = catalogo.Resolver(lajeAdmitido.TipoSelecionado, out var origemDosTipos) as FloorType;
+                var lajeTipo = catalogo.Resolver(form.TipoSelecionado, out var erroTipo) as FloorType;
                 if (lajeTipo == null)
                 {
-                    Alerta(Titulo, "Não foi possível trazer o tipo de laje para o projeto: " + origemDosTipos, "Erro");
+                    Alerta(Titulo, "Não foi possível trazer o tipo de laje para o projeto: " + erroTipo, "Erro");
                     return Result.Succeeded;
                 }
 
-                var deslocAddForever = UnitUtils.ConvertToInternalUnits(lajeAdmitido.DeslocamentoCm, UnitTypeId.Centimeters);
+                var deslocamentoPes = UnitUtils.ConvertToInternalUnits(form.DeslocamentoCm, UnitTypeId.Centimeters);
 
                 // === Contorno pela face externa das paredes ===
                 CurveLoop contorno;
@@ -154,7 +154,7 @@ namespace WelveVia.Revit.Commands
                             var laje = Floor.Create(Doc, new List<CurveLoop> { contornoDoNivel }, lajeTipo.Id, nivel.Id);
                             var p = laje.get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM);
                             if (p != null)
-                                p.Set(deslocAddForever);
+                                p.Set(deslocamentoPes);
                         }
 
                         t.Commit();
@@ -515,7 +515,7 @@ namespace WelveVia.Revit.Commands
                     }
                 }
 
-                if (melhor == null || menorDistancia.Value > TolerenciaAnelPes)
+                if (melhor == null || menorDistancia.Value > ToleranciaAnelPes)
                 {
                     _folgaDoAnelPes = menorDistancia.GetValueOrDefault();
                     return null;
@@ -526,7 +526,7 @@ namespace WelveVia.Revit.Commands
                 fim = melhorCurva.GetEndPoint(1);
             }
 
-            if (fim.DistanceTo(inicio) > TolerenciaAnelPes)
+            if (fim.DistanceTo(inicio) > ToleranciaAnelPes)
             {
                 _folgaDoAnelPes = fim.DistanceTo(inicio);
                 return null;
@@ -613,7 +613,7 @@ namespace WelveVia.Revit.Commands
                 contorno.Append(atual);
                 var fim = atual.GetEndPoint(1);
                 var inicio = proxima.GetEndPoint(0);
-                if (fim.DistanceTo(inicio) > TolerenciaPes)
+                if (fim.DistanceTo(inicio) > ToleranciaPes)
                     contorno.Append(Line.CreateBound(fim, inicio));
             }
 
@@ -677,7 +677,7 @@ namespace WelveVia.Revit.Commands
                     if (pArea != null)
                     {
                         var areaExistente = pArea.AsDouble();
-                        if (areaExistente > 0 && Math.Abs(areaExistente - areaNova) / areaNova > TolerenciaAreaDuplicata)
+                        if (areaExistente > 0 && Math.Abs(areaExistente - areaNova) / areaNova > ToleranciaAreaDuplicata)
                             continue;
                     }
                 }
@@ -688,7 +688,7 @@ namespace WelveVia.Revit.Commands
 
                 var dx = (caixa.Min.X + caixa.Max.X) / 2.0 - centroNovo.X;
                 var dy = (caixa.Min.Y + caixa.Max.Y) / 2.0 - centroNovo.Y;
-                if (Math.Sqrt(dx * dx + dy * dy) <= TolerenciaCentroDuplicataPes)
+                if (Math.Sqrt(dx * dx + dy * dy) <= ToleranciaCentroDuplicataPes)
                     return true;
             }
 
