@@ -35,7 +35,7 @@ namespace WelveVia.Revit.Commands
         private static readonly double ToleranciaJuncaoPes =
             UnitUtils.ConvertToInternalUnits(30.0, UnitTypeId.Centimeters);
 
-        private static readonly double MinimoFolhaParede =
+        private static readonly double BonecaMinimaPes =
             UnitUtils.ConvertToInternalUnits(10.0, UnitTypeId.Centimeters);
 
         private static readonly double DeslocamentoNivelPes =
@@ -265,25 +265,25 @@ namespace WelveVia.Revit.Commands
                 return new Insercao { Motivo = "a parede de referência não encosta na parede da porta" };
 
             XYZ junta = new XYZ(a.X + dir.X * t, a.Y + dir.Y * t, z);   // junção dos eixos
-            double distLonge = t;
-            double distPerto = compPes - t;
-            XYZ qualVamos;
+            double distAteInicio = t;
+            double distAteFim = compPes - t;
+            XYZ direcaoAfastamento;
             double distEscolhida;
-            if (distLonge >= distPerto) { qualVamos = dir.Negate(); distEscolhida = distLonge; }
-            else { qualVamos = dir; distEscolhida = distPerto; }
+            if (distAteInicio >= distAteFim) { direcaoAfastamento = dir.Negate(); distEscolhida = distAteInicio; }
+            else { direcaoAfastamento = dir; distEscolhida = distAteFim; }
 
-            XYZ pOeste = junta + qualVamos.Multiply(paredeRef.Width / 2); // face da parede de referência
-            double deslocVertex = distEscolhida - paredeRef.Width / 2;
-            if (deslocVertex <= 0)
+            XYZ pFaceRef = junta + direcaoAfastamento.Multiply(paredeRef.Width / 2); // face da parede de referência
+            double espacoDisponivel = distEscolhida - paredeRef.Width / 2;
+            if (espacoDisponivel <= 0)
                 return new Insercao { Motivo = "parede da porta muito curta para a boneca" };
-            double nemTodoCanto = Math.Max(bonecaPes, MinimoFolhaParede);
-            if (nemTodoCanto >= deslocVertex)
+            double bonecaEfetiva = Math.Max(bonecaPes, BonecaMinimaPes);
+            if (bonecaEfetiva >= espacoDisponivel)
                 return new Insercao { Motivo = "distância da boneca maior que o espaço disponível nessa parede" };
-            if (larguraPortaPes.HasValue && deslocVertex < nemTodoCanto + larguraPortaPes.Value)
+            if (larguraPortaPes.HasValue && espacoDisponivel < bonecaEfetiva + larguraPortaPes.Value)
                 return new Insercao { Motivo = "parede muito curta pra boneca + largura da porta" };
             
-            double deslocClique = larguraPortaPes.HasValue ? nemTodoCanto + larguraPortaPes.Value / 2 : nemTodoCanto;
-            XYZ ponto = pOeste + qualVamos.Multiply(deslocClique);
+            double deslocamentoPorta = larguraPortaPes.HasValue ? bonecaEfetiva + larguraPortaPes.Value / 2 : bonecaEfetiva;
+            XYZ ponto = pFaceRef + direcaoAfastamento.Multiply(deslocamentoPorta);
 
             if (JaExisteAberturaProxima(parede, ponto))
                 return new Insercao { Motivo = "já existe porta/janela próxima dessa posição" };
@@ -298,7 +298,7 @@ namespace WelveVia.Revit.Commands
                 Ponto = ponto,
                 Nivel = nivel,
                 LadoClique = ladoClique,
-                DirecaoAfastamentoCanto = qualVamos
+                DirecaoAfastamentoCanto = direcaoAfastamento
             };
         }
 
