@@ -63,21 +63,21 @@ public class SillCommand : BaseCommand
                 ParedesDoVao(porta, out parede);
                 if (parede is not null) espessuras.Add(EspessuraDaParede(parede) * PesParaCm);
             }
-            double? espessuraInicial = espessuras.Count > 0 ? espessuras.Average() : (double?)null;
+            double? espessuraInicial = espessuras.Count > 0 ? espessuras.Average() : null;
 
             SoleiraPisoForm formPiso = new SoleiraPisoForm(catalogo.Nomes(), nome =>
             {
                 ElementType t;
                 FloorType tipo = tiposDoProjeto.TryGetValue(nome, out t) ? t as FloorType : null;
                 CompoundStructure cs = tipo is not null ? tipo.GetCompoundStructure() : null;
-                return cs is not null ? cs.GetWidth() : (double?)null;
+                return cs is not null ? cs.GetWidth() : null;
             }, espessuraInicial);
             new WindowInteropHelper(formPiso).Owner = UiApp.MainWindowHandle;
             formPiso.ShowDialog();
             if (!formPiso.Confirmado) { Alerta(Titulo, "Nenhum tipo de piso selecionado. Operação cancelada.", "Aviso"); return Result.Succeeded; }
 
-            FloorType tipoDeOutroDocumento = catalogo.Resolver(formPiso.TipoSelecionado, out string erroTipo) as FloorType;
-            if (tipoDeOutroDocumento is null)
+            FloorType tipoPiso = catalogo.Resolver(formPiso.TipoSelecionado, out string erroTipo) as FloorType;
+            if (tipoPiso is null)
             {
                 Alerta(Titulo, "Não foi possível trazer o tipo de piso para o projeto: " + erroTipo, "Erro");
                 return Result.Succeeded;
@@ -107,7 +107,7 @@ public class SillCommand : BaseCommand
                         CurveLoop contorno = ConstruirContornoDaSoleira(porta, parede, paredesVao, larguraPortaPes.Value, espessura, nivelPorta.Elevation);
                         if (contorno is null) continue;
 
-                        Floor piso = Floor.Create(Doc, new List<CurveLoop> { contorno }, tipoDeOutroDocumento.Id, porta.LevelId);
+                        Floor piso = Floor.Create(Doc, new List<CurveLoop> { contorno }, tipoPiso.Id, porta.LevelId);
                         Parameter pOffset = piso.get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM);
                         if (pOffset is not null && !pOffset.IsReadOnly) pOffset.Set(offsetPes);              // acima do nível
                         Doc.Regenerate();
@@ -120,12 +120,12 @@ public class SillCommand : BaseCommand
                             {
                                 SlabShapeEditor editor = ObterEditorDeForma(piso);
                                 if (!editor.IsEnabled) { editor.Enable(); Doc.Regenerate(); }
-                                XYZ aPorta = ((LocationPoint)porta.Location).Point;
-                                XYZ normalAparede = porta.FacingOrientation.Normalize();
+                                XYZ pontoPorta = ((LocationPoint)porta.Location).Point;
+                                XYZ normalParede = porta.FacingOrientation.Normalize();
 
                                 foreach (SlabShapeVertex v in editor.SlabShapeVertices.Cast<SlabShapeVertex>().ToList())
                                 {
-                                    double descida = (v.Position - aPorta).DotProduct(normalAparede) > 0 ? -desnivelTotalPes : 0.0;   // a borda da frente desce
+                                    double descida = (v.Position - pontoPorta).DotProduct(normalParede) > 0 ? -desnivelTotalPes : 0.0;   // a borda da frente desce
                                     double baseV = v.Position.Z - nivelPorta.Elevation - offsetPes;                                   // cota relativa à face da laje, que já tem o offset
                                     editor.ModifySubElement(v, baseV + descida);
                                 }
@@ -228,7 +228,7 @@ public class SillCommand : BaseCommand
             return paredeHospedeira is null ? new List<Wall>() : new List<Wall> { paredeHospedeira };
         }
         XYZ portaPonto = lp.Point;
-        XYZ normalPorta = EixoDaParede(paredeHospedeira) ?? (porta.HandOrientation?.Normalize());
+        XYZ eixoPorta = EixoDaParede(paredeHospedeira) ?? (porta.HandOrientation?.Normalize());
 
         List<Wall> encontradas = new List<Wall>();
         foreach (Wall wall in new FilteredElementCollector(Doc).OfClass(typeof(Wall)).WhereElementIsNotElementType().OfType<Wall>())
@@ -236,7 +236,7 @@ public class SillCommand : BaseCommand
             XYZ e = EixoDaParede(wall);
             if (e is null) continue;
             if (wall.LevelId != porta.LevelId) continue;
-            if (normalPorta is not null && Math.Abs(e.DotProduct(normalPorta)) < 0.9) continue;
+            if (eixoPorta is not null && Math.Abs(e.DotProduct(eixoPorta)) < 0.9) continue;
 
             Line curva = (Line)((LocationCurve)wall.Location).Curve;
             XYZ p0 = curva.GetEndPoint(0);
@@ -306,8 +306,8 @@ public class SillCommand : BaseCommand
     {
         LocationPoint lp = porta.Location as LocationPoint;
         if (lp is null) return null;
-        XYZ normalParede = EixoDaParede(principal) ?? porta.HandOrientation.Normalize();
-        XYZ perpendicular = new XYZ(-normalParede.Y, normalParede.X, 0).Normalize();
+        XYZ eixoParede = EixoDaParede(principal) ?? porta.HandOrientation.Normalize();
+        XYZ perpendicular = new XYZ(-eixoParede.Y, eixoParede.X, 0).Normalize();
         XYZ cent = lp.Point;
         double meia = largura / 2.0;
 
@@ -316,10 +316,10 @@ public class SillCommand : BaseCommand
         { sMin = -profundidade / 2.0; sMax = profundidade / 2.0; }
 
         XYZ cBase = new XYZ(cent.X, cent.Y, elevacaoDoNivel);
-        XYZ A = cBase + normalParede * meia + perpendicular * sMin;
-        XYZ B = cBase - normalParede * meia + perpendicular * sMin;
-        XYZ C = cBase - normalParede * meia + perpendicular * sMax;
-        XYZ D = cBase + normalParede * meia + perpendicular * sMax;
+        XYZ A = cBase + eixoParede * meia + perpendicular * sMin;
+        XYZ B = cBase - eixoParede * meia + perpendicular * sMin;
+        XYZ C = cBase - eixoParede * meia + perpendicular * sMax;
+        XYZ D = cBase + eixoParede * meia + perpendicular * sMax;
 
         CurveLoop loop = new CurveLoop();
         loop.Append(Line.CreateBound(A, B));
