@@ -36,15 +36,15 @@ namespace WelveVia.Revit.Commands
                 }
 
                 // Catálogo de tipos de piso do projeto.
-                Dictionary<string, ElementType> cacheInicial = new Dictionary<string, ElementType>();
+                Dictionary<string, ElementType> tiposDoProjeto = new Dictionary<string, ElementType>();
                 foreach (FloorType ft in new FilteredElementCollector(Doc).OfClass(typeof(FloorType)).OfType<FloorType>())
                 {
                     Parameter pNome = ft.get_Parameter(BuiltInParameter.SYMBOL_NAME_PARAM);
                     string nome = pNome != null ? pNome.AsString() : "Tipo sem nome";
-                    cacheInicial[nome ?? "Tipo sem nome"] = ft;
+                    tiposDoProjeto[nome ?? "Tipo sem nome"] = ft;
                 }
                 CatalogoDeTipos catalogo = new CatalogoDeTipos(
-                    Doc, UiApp.Application, cacheInicial, "FloorType",
+                    Doc, UiApp.Application, tiposDoProjeto, "FloorType",
                     BuiltInCategory.OST_Floors, recursoNoPadrao: null, separador: " - ");
 
                 if (catalogo.Total == 0)
@@ -215,12 +215,12 @@ namespace WelveVia.Revit.Commands
 
                     return "criado";
                 }
-                catch (Exception passoErr)
+                catch (Exception erroTentativa)
                 {
                     // Reverte o peitoril criado nesta tentativa.
                     if (peitoril != null && peitoril.IsValidObject)
                         Doc.Delete(peitoril.Id);
-                    erro = passoErr.Message;
+                    erro = erroTentativa.Message;
                 }
             }
 
@@ -286,14 +286,14 @@ namespace WelveVia.Revit.Commands
             Line linhaHost = hostDireto?.Location is LocationCurve lh ? lh.Curve as Line : null;
             XYZ dirHost = linhaHost != null ? linhaHost.Direction.Normalize() : null;
 
-            Wall melhorPar = hostDireto;
+            Wall melhorParede = hostDireto;
             double melhorEspessura = hostDireto != null ? EspessuraDaParede(hostDireto) : 0.0;
 
-            FilteredElementCollector pars = new FilteredElementCollector(Doc)
+            FilteredElementCollector paredes = new FilteredElementCollector(Doc)
                 .OfClass(typeof(Wall))
                 .WhereElementIsNotElementType();
 
-            foreach (Wall p in pars.OfType<Wall>())
+            foreach (Wall p in paredes.OfType<Wall>())
             {
                 LocationCurve lc = p.Location as LocationCurve;
                 Line l = lc?.Curve as Line;
@@ -321,13 +321,13 @@ namespace WelveVia.Revit.Commands
                 double dist = Math.Sqrt(perp.X * perp.X + perp.Y * perp.Y);
 
                 double espessura = EspessuraDaParede(p);
-                if (dist <= espessura / 2.0 + 0.33 && espessura > melhorEspessura)
+                if (dist <= espessura / 2.0 + tolLinha && espessura > melhorEspessura)
                 {
-                    melhorPar = p;
+                    melhorParede = p;
                     melhorEspessura = espessura;
                 }
             }
-            return melhorPar;
+            return melhorParede;
         }
 
         CurveLoop MontarContorno(FamilyInstance janela, Wall parede, double elevacaoAbsoluta,
@@ -367,8 +367,8 @@ namespace WelveVia.Revit.Commands
             {
                 BoundingBoxXYZ bb = existente.get_BoundingBox(null);
                 if (bb == null) continue;
-                XYZ c2 = new XYZ((bb.Min.X + bb.Max.X) / 2.0, (bb.Min.Y + bb.Max.Y) / 2.0, (bb.Min.Z + bb.Max.Z) / 2.0);
-                if (c2.DistanceTo(centro) < ToleranciaDuplicadoPes)
+                XYZ centroExistente = new XYZ((bb.Min.X + bb.Max.X) / 2.0, (bb.Min.Y + bb.Max.Y) / 2.0, (bb.Min.Z + bb.Max.Z) / 2.0);
+                if (centroExistente.DistanceTo(centro) < ToleranciaDuplicadoPes)
                     return true;
             }
             return false;
