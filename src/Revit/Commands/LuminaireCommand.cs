@@ -44,31 +44,31 @@ namespace WelveVia.Revit.Commands
                 }
 
                 // Catálogo único: todos os FamilySymbols da categoria de luminárias.
-                var catalogo = new Dictionary<string, ElementType>();
+                var tiposDoProjeto = new Dictionary<string, ElementType>();
                 foreach (FamilySymbol symbol in new FilteredElementCollector(Doc)
                              .OfCategory(BuiltInCategory.OST_LightingFixtures)
                              .OfClass(typeof(FamilySymbol))
                              .OfType<FamilySymbol>())
                 {
                     var tipoParam = symbol.get_Parameter(BuiltInParameter.ALL_MODEL_TYPE_NAME);
-                    string tipoName = tipoParam != null ? (tipoParam.AsString() ?? symbol.Name) : symbol.Family.Name;
-                    catalogo[$"{symbol.Family.Name} : {tipoName}"] = symbol;
+                    string nomeTipo = tipoParam != null ? (tipoParam.AsString() ?? symbol.Name) : symbol.Family.Name;
+                    tiposDoProjeto[$"{symbol.Family.Name} : {nomeTipo}"] = symbol;
                 }
-                var tipos = new CatalogoDeTipos(
+                var catalogo = new CatalogoDeTipos(
                     Doc,
                     UiApp.Application,
-                    catalogo,
+                    tiposDoProjeto,
                     "FamilySymbol",
                     BuiltInCategory.OST_LightingFixtures,
                     null,
                     " : ");
-                if (tipos.Total == 0)
+                if (catalogo.Total == 0)
                 {
                     Alerta(Titulo, "Nenhuma luminária carregada no projeto.", "Erro");
                     return Result.Succeeded;
                 }
 
-                var form = new LuminariaForm(porNivel, tipos.Nomes());
+                var form = new LuminariaForm(porNivel, catalogo.Nomes());
                 new WindowInteropHelper(form).Owner = UiApp.MainWindowHandle;
                 form.ShowDialog();
                 if (!form.Confirmado)
@@ -76,7 +76,7 @@ namespace WelveVia.Revit.Commands
                     return Result.Succeeded;
                 }
 
-                var tipoFamilia = tipos.Resolver(form.TipoSelecionado, out string? erroTipo) as FamilySymbol;
+                var tipoFamilia = catalogo.Resolver(form.TipoSelecionado, out string? erroTipo) as FamilySymbol;
                 if (tipoFamilia == null)
                 {
                     Alerta(Titulo, "Não foi possível trazer a luminária para o projeto: " + erroTipo, "Erro");
@@ -100,7 +100,7 @@ namespace WelveVia.Revit.Commands
 
                 // Baseada em face: procura no forro, na laje e na cobertura.
                 // Hospedada em forro: procura só no forro.
-                var categorias = new System.Collections.Generic.List<BuiltInCategory>();
+                var categorias = new List<BuiltInCategory>();
                 if (!hospedeiraForro)
                 {
                     categorias.Add(BuiltInCategory.OST_Ceilings);
@@ -362,17 +362,17 @@ namespace WelveVia.Revit.Commands
         /// <summary>Coleta as faces planas com normal para baixo de um elemento.</summary>
         private static List<FaceHospedeira> ColetarFacesInferiores(Element elemento)
         {
-            var shareOptions = new Options { ComputeReferences = true };
-            GeometryElement geom = elemento.get_Geometry(shareOptions);
+            var opcoes = new Options { ComputeReferences = true };
+            GeometryElement geom = elemento.get_Geometry(opcoes);
             var faces = new List<FaceHospedeira>();
             if (geom == null) return faces;
 
             foreach (GeometryObject obj in geom)
             {
-                if (obj is not Solid solid || solid == null) continue;
+                if (obj is not Solid solid) continue;
                 foreach (object objFace in solid.Faces)
                 {
-                    if (objFace is not PlanarFace planar || planar == null) continue;
+                    if (objFace is not PlanarFace planar) continue;
                     if (planar.FaceNormal.Z >= -0.5) continue;
                     faces.Add(new FaceHospedeira { Face = planar, Elemento = elemento });
                 }
