@@ -101,7 +101,7 @@ public partial class LuminariaForm
         }
 
         if (!double.TryParse(
-                UIe_tb_area.Text.Trim().Replace(",", "."),
+                UIe_tb_quantidade.Text.Trim().Replace(",", "."),
                 System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture,
                 out double qtdLida)
