@@ -25,7 +25,7 @@ public class RibbonHelper
     }
 
     /// <summary>
-    /// Obtém ou cria a aba "Modelagem"
+    /// Obtém ou cria o painel "Modelagem" da aba "WelveVia"
     /// </summary>
     public RibbonPanel GetModelagemPanel()
     {
